@@ -19,7 +19,7 @@ namespace IXRATO.AsyncCommand
         /// </summary>
         public event EventHandler CanExecuteChanged;
 
-        private void OnCanExecuteChanged()
+        protected void OnCanExecuteChanged()
         {
             var canExecuteChanged = this.CanExecuteChanged;
 
@@ -32,7 +32,7 @@ namespace IXRATO.AsyncCommand
         /// The parameter is ignored; the answer is the cached flag, refreshed by the observer or by
         /// RaiseCanExecuteChanged.
         /// </summary>
-        public bool CanExecute(object parameter)
+        public virtual bool CanExecute(object parameter)
         {
             return this.canExecute;
         }

@@ -24,7 +24,7 @@ namespace IXRATO.AsyncCommand
 			}
 		}
 
-		protected override bool CanExecute(object parameter)
+		public override bool CanExecute(object parameter)
 		{
 			return this.canExecute;
 		}
@@ -75,7 +75,7 @@ namespace IXRATO.AsyncCommand
 
 	public class ReactiveAsyncActionCommand : ReactiveAsyncCommandBase
 	{
-		public ReactiveAsyncActionCommand(Action executeAsync, Action<int> onCompleted = null, Action<int, AggregateException> onError = null, Func<string> describeJob = null, IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
+		public ReactiveAsyncActionCommand(Action executeAsync, Action<CompletedInfo> onCompleted = null, Action<ErrorInfo> onError = null, Func<string> describeJob = null, IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
 			: base(canExecuteSource, initialCanExecute)
 		{
 			this.asyncCommand = new AsyncActionCommand(executeAsync, onCompleted, onError, describeJob);
@@ -110,7 +110,7 @@ namespace IXRATO.AsyncCommand
 
 	public class ReactiveAsyncActionCommand<T> : ReactiveAsyncCommandBase
 	{
-		public ReactiveAsyncActionCommand(Action<T> executeAsync, Action<int> onCompleted = null, Action<int, AggregateException> onError = null, Action<int> onCanceled = null, Func<T, string> describeJob = null, IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
+		public ReactiveAsyncActionCommand(Action<T> executeAsync, Action<CompletedInfo> onCompleted = null, Action<ErrorInfo> onError = null, Action<CanceledInfo> onCanceled = null, Func<T, string> describeJob = null, IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
 			: base(canExecuteSource, initialCanExecute)
 		{
 			this.asyncCommand = new AsyncActionCommand<T>(executeAsync, onCompleted, onError, onCanceled, describeJob);
@@ -140,7 +140,7 @@ namespace IXRATO.AsyncCommand
 
 	public class ReactiveAsyncFuncCommand<TResult> : ReactiveAsyncCommandBase
 	{
-		public ReactiveAsyncFuncCommand(Func<TResult> executeAsync, Action<int, TResult> onCompleted, Action<int, AggregateException> onError = null, Func<string> describeJob = null, IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
+		public ReactiveAsyncFuncCommand(Func<TResult> executeAsync, Action<CompletedInfo<TResult>> onCompleted, Action<ErrorInfo> onError = null, Func<string> describeJob = null, IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
 			: base(canExecuteSource: canExecuteSource, initialCanExecute: initialCanExecute)
 		{
 			this.asyncCommand = new AsyncFuncCommand<TResult>(executeAsync, onCompleted, onError, describeJob);
@@ -170,7 +170,7 @@ namespace IXRATO.AsyncCommand
 
 	public class ReactiveAsyncFuncCommand<T, TResult> : ReactiveAsyncCommandBase
 	{
-		public ReactiveAsyncFuncCommand(Func<T, TResult> executeAsync, Action<int, TResult> onCompleted, Action<int, AggregateException> onError = null, Action<int> onCanceled = null, Func<T, string> describeJob = null, IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
+		public ReactiveAsyncFuncCommand(Func<T, TResult> executeAsync, Action<CompletedInfo<TResult>> onCompleted, Action<ErrorInfo> onError = null, Action<CanceledInfo> onCanceled = null, Func<T, string> describeJob = null, IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
 			: base(canExecuteSource: canExecuteSource, initialCanExecute: initialCanExecute)
 		{
 			this.asyncCommand = new AsyncFuncCommand<T, TResult>(executeAsync, onCompleted, onError, onCanceled, describeJob);
