@@ -143,6 +143,8 @@ namespace AsyncCommandTester
 					{
 						// Timer開始
 						this.timer = new System.Threading.Timer(this.UpdateElapsed, DateTime.Now.Ticks, 0, 20);
+						// X turns enabled now that the job runs
+						this.CancelCommand.RaiseCanExecuteChanged();
 					}
 					else
 					{
@@ -155,18 +157,24 @@ namespace AsyncCommandTester
 					}
 					break;
 				case nameof(IAsyncJob.IsCompleted):
-					// 監視を終了
-					this.Job.PropertyChanged -= this.AsyncJob_PropertyChanged;
-					// 購読を解除して処理要求を破棄
-					this.EventAggregator.GetEvent<JobCompletedEvent>()
-						.Unsubscribe(this.JobCompletedEventRecieved);
-					// Job still refers to the job here, so the cancel button is re-evaluated while
-					// the job is no longer running, before Job is disposed and cleared.
-					this.CancelCommand.RaiseCanExecuteChanged();
-					// Dispose comes after unhooking and unsubscribing so no handler reaches a
-					// disposed job.
-					this.Job.Dispose();
-					this.Job = null;
+					// The job posted its callback to the UI thread before raising IsCompleted here on
+					// a pool thread; posting the clean-up there too runs it after that callback has
+					// published its JobCompletedEvent to this row.
+					this.context.Post(_ =>
+					{
+						// 監視を終了
+						this.Job.PropertyChanged -= this.AsyncJob_PropertyChanged;
+						// 購読を解除して処理要求を破棄
+						this.EventAggregator.GetEvent<JobCompletedEvent>()
+							.Unsubscribe(this.JobCompletedEventRecieved);
+						// Job still refers to the job here, so the cancel button is re-evaluated while
+						// the job is no longer running, before Job is disposed and cleared.
+						this.CancelCommand.RaiseCanExecuteChanged();
+						// Dispose comes after unhooking and unsubscribing so no handler reaches a
+						// disposed job.
+						this.Job.Dispose();
+						this.Job = null;
+					}, null);
 					break;
 			}
 		}
@@ -209,6 +217,11 @@ namespace AsyncCommandTester
 		/// 処理時間計測タイマー
 		/// </summary>
 		private System.Threading.Timer timer = null;
+
+		/// <summary>
+		/// 行を作ったスレッド（UIスレッド）のコンテキスト
+		/// </summary>
+		private System.Threading.SynchronizationContext context = System.Threading.SynchronizationContext.Current;
 
 		/// <summary>
 		/// 処理時間[ms]

@@ -23,7 +23,7 @@ namespace AsyncCommandTester
 			this.Jobs = new ObservableCollection<AsyncJobViewModel>();
 			// コレクションへの変更を購読して
 			// ポップアップwindow用ViewModelコレクションへの同期を行う
-			this.collector.CollectedJobs.CollectionChanged +=
+			((INotifyCollectionChanged)this.collector.CollectedJobs).CollectionChanged +=
 				new NotifyCollectionChangedEventHandler(CollectedJobsChanged);
 		}
 		#endregion
@@ -122,11 +122,11 @@ namespace AsyncCommandTester
 				{
 					this._ExecuteAsyncCommand = new AsyncActionCommand(
 						this.ExecuteAsync,
-						this.ExecuteAsyncCompleted
+						i => this.ExecuteAsyncCompleted(i.Id)
 					);
 					// Registering once when the command is first created lets the collector gather
 					// the jobs this command starts.
-					this.collector.RegistCommand(_ExecuteAsyncCommand);
+					this.collector.Regist(_ExecuteAsyncCommand);
 				}
 				return _ExecuteAsyncCommand;
 			}
@@ -163,10 +163,10 @@ namespace AsyncCommandTester
 				{
 					this._ExceptionAsyncCommand = new AsyncActionCommand(
 						this.ExceptionAsync,
-						this.ExceptionAsyncCompleted,
-						this.ExceptionAsyncError
+						i => this.ExceptionAsyncCompleted(i.Id),
+						i => this.ExceptionAsyncError(i.Id, i.Exception)
 					);
-					this.collector.RegistCommand(_ExceptionAsyncCommand);
+					this.collector.Regist(_ExceptionAsyncCommand);
 				}
 				return _ExceptionAsyncCommand;
 			}
@@ -219,11 +219,11 @@ namespace AsyncCommandTester
 					// handles cancellation.
 					this._CancelAsyncCommand = new AsyncActionCommand<CancelParameter>(
 						this.CancelAsync,
-						this.CancelAsyncCompleted,
+						i => this.CancelAsyncCompleted(i.Id),
 						null,
-						this.CancelAsyncCanceled
+						i => this.CancelAsyncCanceled(i.Id)
 					);
-					this.collector.RegistCommand(_CancelAsyncCommand);
+					this.collector.Regist(_CancelAsyncCommand);
 				}
 				return _CancelAsyncCommand;
 			}

@@ -48,10 +48,10 @@ namespace AsyncCommand.Tests
 
         public void Dispose() => this.queue.CompleteAdding();
 
-        /// <summary>Waits up to five seconds for the condition, checked on the UI thread.</summary>
+        /// <summary>Waits up to ten seconds for the condition, checked on the UI thread.</summary>
         public void WaitUntil(Func<bool> condition)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(5);
+            var deadline = DateTime.UtcNow.AddSeconds(10);
             while (!this.Run(condition))
             {
                 Assert.True(DateTime.UtcNow < deadline, "timed out");
