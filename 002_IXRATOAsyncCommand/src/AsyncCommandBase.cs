@@ -71,8 +71,8 @@ namespace IXRATO.AsyncCommand
 
 
         /// <summary>
-        /// Without a source the command is always executable. With one, the first OnNext pushes
-        /// initialCanExecute; since canExecute starts false, passing false raises no event.
+        /// Without a source the command is always executable. With one, initialCanExecute is pushed
+        /// before subscribing, so a source that emits on subscribe overrides it.
         /// </summary>
         public AsyncCommandBase(IObservable<bool> canExecuteSource = null, bool initialCanExecute = false)
         {
@@ -84,10 +84,10 @@ namespace IXRATO.AsyncCommand
 
             var observer = new CanExecuteObserver(this);
 
+            observer.OnNext(initialCanExecute);
             // The subscription is never disposed, so the source keeps this command alive as long
             // as it lives.
             canExecuteSource.Subscribe(observer);
-            observer.OnNext(initialCanExecute);
         }
 
         // STA制約が問題になる場合のコンストラクタ

@@ -16,11 +16,11 @@ namespace IXRATO.AsyncCommand
 				this.canExecute = true;
 			else
 			{
-				// The observer is pushed the initial value after subscribing, so a source that
-				// emits on subscribe can be overridden by initialCanExecute.
+				// The observer is pushed the initial value before subscribing, so a source that
+				// emits on subscribe overrides initialCanExecute.
 				CanExecuteObserver canExecuteObserver = new CanExecuteObserver(this);
-				canExecuteSource.Subscribe(canExecuteObserver);
 				canExecuteObserver.OnNext(initialCanExecute);
+				canExecuteSource.Subscribe(canExecuteObserver);
 			}
 		}
 

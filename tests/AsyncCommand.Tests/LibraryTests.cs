@@ -12,10 +12,14 @@ namespace AsyncCommand.Tests
         private sealed class Source : IObservable<bool>
         {
             private IObserver<bool> observer;
+            private readonly bool? current;
+
+            public Source(bool? current = null) => this.current = current;
 
             public IDisposable Subscribe(IObserver<bool> observer)
             {
                 this.observer = observer;
+                if (this.current.HasValue) { observer.OnNext(this.current.Value); }
                 return null;
             }
 
@@ -126,6 +130,8 @@ namespace AsyncCommand.Tests
             Assert.False(byDelegate.CanExecute(null));
             byDelegate.RaiseCanExecuteChanged();
             Assert.True(byDelegate.CanExecute(null));
+
+            Assert.True(new AsyncActionCommand(() => { }, canExecuteSource: new Source(true)).CanExecute(null));
         }
 
         [Fact]
@@ -144,6 +150,7 @@ namespace AsyncCommand.Tests
             source.Push(true);
             Assert.True(command.CanExecute(null));
             Assert.Equal(1, raised);
+            Assert.True(new ReactiveAsyncActionCommand(() => { }, canExecuteSource: new Source(true)).CanExecute(null));
 
             ui.Run(() => command.Execute());
             var job = Assert.Single(collector.CollectedJobs);
