@@ -203,10 +203,9 @@ namespace AsyncCommandTester
 		/// </summary>
 		private void UpdateElapsed(object state)
 		{
-			// Ticks are 100 ns units, so dividing by 10000 gives milliseconds; a start 25000000
-			// ticks ago yields 2500 ms. Runs on a timer thread, so change notification is raised
-			// off the UI thread.
-			this.Elapsed = (DateTime.Now.Ticks - (Int64)state) / 10000;
+			// Ticks are 100 ns units, so dividing by TicksPerMillisecond gives milliseconds. Runs on
+			// a timer thread, so change notification is raised off the UI thread.
+			this.Elapsed = (DateTime.Now.Ticks - (Int64)state) / TimeSpan.TicksPerMillisecond;
 		}
 		#endregion
 
