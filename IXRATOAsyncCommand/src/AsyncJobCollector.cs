@@ -65,8 +65,8 @@ namespace IXRATO.AsyncCommand
         public void ClearCompletedJobs()
         {
             // Deferred query; re-evaluated by Any and again by ToArray.
-            System.Collections.Generic.IEnumerable<IAsyncJob> completedJobs =
-                from IAsyncJob job in this.collectedJobs
+            IEnumerable<IAsyncJob> completedJobs =
+                from job in this.collectedJobs
                 where job.IsCompleted
                 select job;
 
